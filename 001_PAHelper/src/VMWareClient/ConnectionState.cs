@@ -1,0 +1,10 @@
+namespace VMWareClient
+{
+    public enum ConnectionState
+    {
+        Connected
+        , Authenticated
+        , Stale
+        , Disconnected
+    } // connectionState enum
+} // VMWareClient
