@@ -179,7 +179,7 @@ namespace PASystemDetails
                 string errorString = "";
 
                 ReqRespDNClient.Request request = new ReqRespDNClient.Request();
-                ReqRespDNClient.Request.rrCode errorCode = ReqRespDNClient.Request.rrCode.rrGood;
+                ReqRespDNClient.Request.rrCode errorCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
                 if (!request.SendRequest((uint)ReqRespDNClient.Request.rrCode.rrPutDataRequest, returnJSONString, ref errorString, ref errorCode, true, "PASystemDetails-PutData"))
                 {
                     Logging(LOGGING_DEBUG, null, "PASystemDetails -> PutParametersUsingTicket can't send returnJSONString");
@@ -878,7 +878,7 @@ namespace PASystemDetails
 
                                 case "last_task_result":
                                     if (pValue != "")
-                                        st.last_result = (UInt32)Convert.ToUInt16(pValue);
+                                        st.last_result = Convert.ToUInt32(pValue);
                                     else
                                         st.last_result = null;
                                     break;

@@ -158,6 +158,8 @@ namespace ReqRespDNClient
 
             E_SLAVE_NOT_MONITORING = 0x80000017,	// monitoring socket not correctly open
 
+            rrPutDataRequest = 38,					// request ID of a computer's system details
+
 
         };
 

@@ -294,13 +294,14 @@ namespace PAHelper
         private static uint HandleGetESXInfo(Arguments cmdLine)
         {
             // create our return object that we'll serialize and return
-            XMLArchive xmlArchive = new XMLArchive(eXMLArchiveMode.eXMLArchiveWrite);
+            XMLArchive xmlArchive = new XMLArchive(eXMLArchiveMode.xamWRITE);
             string deviceID = "";
 
             try
             {
                 string infoType = cmdLine["INFO"];
                 string server = cmdLine["SERVER"];
+                deviceID = cmdLine["DEXID"];
 
                 if (infoType == "CONNECT")
                 {
@@ -328,7 +329,6 @@ namespace PAHelper
 
                     string user = cmdLine["USER"];
                     string pw = cmdLine["PW"];
-                    deviceID = cmdLine["DEXID"];
 
                     VMWareClient.VMWareHost host = null;
 

@@ -24,5 +24,34 @@ namespace PAHelper.MMF
 		FileMapAllAccess = 0x001f
         }
 
+	/// <summary>A named map of shared memory, created or opened by name.</summary>
+	public class MemoryMappedFile
+	{
+		private System.IO.MemoryMappedFiles.MemoryMappedFile m_map;
 
+		public void Create(uint size, string name)
+		{
+			m_map = System.IO.MemoryMappedFiles.MemoryMappedFile.CreateOrOpen(name, size);
+		}
+
+		public MapViewStream MapView(MapAccess access, long offset, uint size)
+		{
+			bool readOnly = MapAccess.FileMapRead == access;
+			return new MapViewStream(m_map.CreateViewAccessor(offset, size,
+				readOnly ? System.IO.MemoryMappedFiles.MemoryMappedFileAccess.Read : System.IO.MemoryMappedFiles.MemoryMappedFileAccess.ReadWrite),
+				size, readOnly ? System.IO.FileAccess.Read : System.IO.FileAccess.ReadWrite);
+		}
+	}
+
+	/// <summary>A stream that reads, writes and seeks one view of a map.</summary>
+	public class MapViewStream : System.IO.UnmanagedMemoryStream
+	{
+		private System.IO.MemoryMappedFiles.MemoryMappedViewAccessor m_view;
+
+		internal MapViewStream(System.IO.MemoryMappedFiles.MemoryMappedViewAccessor view, uint size, System.IO.FileAccess access)
+		{
+			m_view = view;
+			Initialize(view.SafeMemoryMappedViewHandle, view.PointerOffset, size, access);
+		}
+	}
 } // MemoryMappedFile

@@ -1,0 +1,10 @@
+namespace PASystemDetails
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            new RunScripts().StartScripts();
+        }
+    }
+}
