@@ -140,6 +140,27 @@ namespace Tests
             return dir;
         }
 
+        /// <summary>Writes one class of the WMI stand-in's data: $WMI_STANDIN/computer/className.json.</summary>
+        public static void WriteWmi(string standIn, string computer, string className, string json)
+        {
+            Directory.CreateDirectory(Path.Combine(standIn, computer));
+            File.WriteAllText(Path.Combine(standIn, computer, className + ".json"), json);
+        }
+
+        public const string HostJson = "{'user':'root','password':'secret','productName':'VMware ESXi','version':'7.0.3','bootTime':'2026-12-01T06:00:00Z'," +
+            "'cpuModel':'Xeon Gold','cpuPackages':2,'cpuCores':40,'cpuMhz':2100,'memoryBytes':274877906944,'vendor':'Dell Inc.','model':'R740'," +
+            "'cpuMhzUsed':21000,'memoryMBUsed':65536,'vms':[{'powerState':'poweredOn'},{'powerState':'poweredOff'},{'powerState':'poweredOn'}]}";
+
+        /// <summary>Starts the ESX host stand-in on the port, serving HostJson.</summary>
+        public static RunningProcess StartEsxHost(int port)
+        {
+            string json = Path.Combine(TempDir(), "host.json");
+            File.WriteAllText(json, HostJson.Replace('\'', '"'));
+            RunningProcess esx = new RunningProcess("mono", string.Format("\"{0}\" {1} \"{2}\"", Output("stubs/EsxHost", "net48", "EsxHost.exe"), port, json));
+            esx.WaitForOutput("ESX host stand-in on");
+            return esx;
+        }
+
         public static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
