@@ -10,14 +10,14 @@ namespace CommandLine.Utility
     {
         private readonly Dictionary<string, string> m_values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>Takes -NAME=value, --NAME=value and /NAME:value; other items are skipped.</summary>
+        /// <summary>Takes -NAME=value and /NAME:value; other items are skipped.</summary>
         public Arguments(string[] args)
         {
             foreach (string arg in args)
             {
-                Match m = Regex.Match(arg, "^(?:--|-|/)([^=:/]+)(?:[=:](.*))?$", RegexOptions.Singleline);
+                Match m = Regex.Match(arg, "^[-/]([^=:/]+)[=:](.*)$", RegexOptions.Singleline);
                 if (m.Success)
-                    m_values[m.Groups[1].Value] = m.Groups[2].Success ? m.Groups[2].Value.Trim('"') : "true";
+                    m_values[m.Groups[1].Value] = m.Groups[2].Value.Trim('"');
             }
         }
 

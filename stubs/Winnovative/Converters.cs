@@ -118,7 +118,7 @@ namespace Winnovative.WnvHtmlConvert
                 html = client.DownloadString(url);
             }
             html = Regex.Replace(html, "<(script|style|head)[^>]*>.*?</\\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-            html = Regex.Replace(html, "<(br|p|div|h[1-6]|li|tr|title)\\b[^>]*>", "\n", RegexOptions.IgnoreCase);
+            html = Regex.Replace(html, "<(br|p|div|h[1-6]|li|tr)\\b[^>]*>", "\n", RegexOptions.IgnoreCase);
             string text = WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]*>", ""));
             List<string> lines = new List<string>();
             foreach (string line in text.Split('\n'))

@@ -27,11 +27,9 @@ namespace System.Management
         public ManagementScope(string path, ConnectionOptions options)
         {
             Path = path;
-            Options = options;
         }
 
         public string Path { get; }
-        public ConnectionOptions Options { get; }
     }
 
     public class ObjectQuery
