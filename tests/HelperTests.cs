@@ -24,9 +24,12 @@ namespace Tests
             File.WriteAllText(Path.Combine(Data, "RID36-4.xml"), "<?xml version=\"1.0\"?><checksum value=\"NOCRC\"><COMPUTER t=\"string\">TESTPC</COMPUTER>" +
                 "<QUERY t=\"string\">SELECT DeviceID FROM Win32_LogicalDisk</QUERY></checksum>");
             Paths.WriteWmi(Data, "TESTPC", "Win32_LogicalDisk", "[{\"DeviceID\":\"C:\",\"Size\":5}]");
-            EsxHost = Paths.StartEsxHost(EsxPort);
-            Service = new RunningProcess("mono", string.Format("\"{0}\" {1} \"{2}\"", Paths.Output("stubs/Service", "net48", "Service.exe"), Paths.FreePort(), Data),
-                new Dictionary<string, string> { { "WMI_STANDIN", Data } });
+            EsxHost = Paths.StartEsxHost(EsxPort, Data);
+            // the helper trusts the stand-in's certificate from a Mono user store of its own
+            Dictionary<string, string> env = new Dictionary<string, string> { { "WMI_STANDIN", Data }, { "XDG_CONFIG_HOME", Path.Combine(Data, "config") } };
+            using (RunningProcess certSync = new RunningProcess("cert-sync", string.Format("--user \"{0}\"", Path.Combine(Data, "cert.pem")), env))
+                certSync.Process.WaitForExit();
+            Service = new RunningProcess("mono", string.Format("\"{0}\" {1} \"{2}\"", Paths.Output("stubs/Service", "net48", "Service.exe"), Paths.FreePort(), Data), env);
             Service.WaitForOutput("Helper starting up");
         }
 
@@ -59,9 +62,10 @@ namespace Tests
         }
 
         [Fact]
-        public void UnknownCommandsAndKeysAnswerTheirCodes()
+        public void UnknownCommandsFailedHandlersAndKeysAnswerTheirCodes()
         {
             Assert.Equal(0xFFFFFFFEu, m_helper.Run("NOSUCH|-X=1", out string printed));
+            Assert.Equal(0xFFFFFFFEu, m_helper.Run("PDF|-URL=http://127.0.0.1:1/report.html", out printed));
             Assert.Equal(0xFFFFFFFFu, m_helper.Run("RETCODE|99999", out printed));
         }
 
@@ -104,7 +108,7 @@ namespace Tests
         [Fact]
         public void Esx_PostsTheHostsAnswers()
         {
-            string server = "-SERVER=127.0.0.1:" + m_helper.EsxPort;
+            string server = "-SERVER=localhost:" + m_helper.EsxPort;
             Assert.Equal(0u, m_helper.Run("ESX|-INFO=CONNECT -CID=1 -DEXID=5 " + server, out string printed));
             Assert.Matches("RID 34: <DEXID>5</DEXID>.*\\s*<RES t=\"DWORD\">1</RES>", printed);
 
@@ -113,6 +117,10 @@ namespace Tests
 
             Assert.Equal(0u, m_helper.Run("ESX|-INFO=DYNAMIC -CID=1 -USER=root -PW=secret -DEXID=5 " + server, out printed));
             Assert.Contains("<CPUp t=\"DWORD\">25</CPUp>\n<MEMp t=\"DWORD\">25</MEMp>\n<RVMc t=\"DWORD\">2</RVMc>\n<IVMc t=\"DWORD\">3</IVMc>", printed);
+
+            // the certificate is for localhost, not for the address
+            Assert.Equal(0u, m_helper.Run("ESX|-INFO=CONNECT -CID=2 -DEXID=6 -SERVER=127.0.0.1:" + m_helper.EsxPort, out printed));
+            Assert.Matches("RID 34: <DEXID>6</DEXID>.*\\s*<RES t=\"DWORD\">0</RES>", printed);
         }
 
         [Fact]

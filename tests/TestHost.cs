@@ -151,10 +151,10 @@ namespace Tests
             "'cpuModel':'Xeon Gold','cpuPackages':2,'cpuCores':40,'cpuMhz':2100,'memoryBytes':274877906944,'vendor':'Dell Inc.','model':'R740'," +
             "'cpuMhzUsed':21000,'memoryMBUsed':65536,'vms':[{'powerState':'poweredOn'},{'powerState':'poweredOff'},{'powerState':'poweredOn'}]}";
 
-        /// <summary>Starts the ESX host stand-in on the port, serving HostJson.</summary>
-        public static RunningProcess StartEsxHost(int port)
+        /// <summary>Starts the ESX host stand-in on the port, serving HostJson; its cert.pem is left in dir.</summary>
+        public static RunningProcess StartEsxHost(int port, string dir = null)
         {
-            string json = Path.Combine(TempDir(), "host.json");
+            string json = Path.Combine(dir ?? TempDir(), "host.json");
             File.WriteAllText(json, HostJson.Replace('\'', '"'));
             RunningProcess esx = new RunningProcess("mono", string.Format("\"{0}\" {1} \"{2}\"", Output("stubs/EsxHost", "net48", "EsxHost.exe"), port, json));
             esx.WaitForOutput("ESX host stand-in on");

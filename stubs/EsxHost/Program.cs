@@ -1,6 +1,7 @@
 // Stand-in for an ESX host, which can't be had here: HTTPS on 127.0.0.1 answering the vSphere SOAP
 // operations RetrieveServiceContent, Login, CreateContainerView and RetrieveProperties from the host
-// that host.json describes. Its certificate is self-signed, made with openssl at start.
+// that host.json describes. Its certificate is self-signed for localhost, made with openssl at start
+// and left as cert.pem beside host.json for the client to trust.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -30,7 +31,7 @@ namespace EsxHost
         static void Main(string[] args)
         {
             m_host = JsonConvert.DeserializeObject<JObject>(File.ReadAllText(args[1]), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-            m_cert = MakeCertificate();
+            m_cert = MakeCertificate(Path.GetDirectoryName(Path.GetFullPath(args[1])));
             TcpListener listener = new TcpListener(IPAddress.Loopback, Convert.ToInt32(args[0]));
             listener.Start();
             Console.WriteLine("ESX host stand-in on 127.0.0.1:{0}", args[0]);
@@ -41,14 +42,13 @@ namespace EsxHost
             }
         }
 
-        static X509Certificate2 MakeCertificate()
+        static X509Certificate2 MakeCertificate(string dir)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "esxhost-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
             Run("req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost -keyout key.pem -out cert.pem", dir);
             Run("pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -inkey key.pem -in cert.pem -out host.pfx -passout pass:esx", dir);
             X509Certificate2 cert = new X509Certificate2(Path.Combine(dir, "host.pfx"), "esx");
-            Directory.Delete(dir, true);
+            File.Delete(Path.Combine(dir, "key.pem"));
+            File.Delete(Path.Combine(dir, "host.pfx"));
             return cert;
         }
 

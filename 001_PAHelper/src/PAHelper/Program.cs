@@ -220,9 +220,10 @@ namespace PAHelper
                                 break;
                             case ' ':
                             case '\t':
-                                if (!inQuote && ptr > startPtr + 1)
+                                if (!inQuote)
                                 {
-                                    args.Add(incommingMessage.Substring(startPtr, ptr - startPtr));
+                                    if (ptr > startPtr)
+                                        args.Add(incommingMessage.Substring(startPtr, ptr - startPtr));
                                     startPtr = ptr + 1;
                                 }
                                 break;
@@ -234,7 +235,7 @@ namespace PAHelper
                         ++ptr;
                     } // while
 
-                    if (ptr > startPtr + 1)
+                    if (ptr > startPtr)
                         args.Add(incommingMessage.Substring(startPtr, ptr - startPtr));
 
                     Arguments cmdLine = new Arguments(args.ToArray());
@@ -280,6 +281,10 @@ namespace PAHelper
                 catch (Exception e)
                 {
                     Request.RecordErrMsg("Helper.ProcessReq", string.Format("req={0}\r\nmsg={1}\r\nstack={2}", ((CallParam)stateInfo).cmd, e.Message, e.StackTrace));
+                    lock (m_returnValues)
+                    {
+                        m_returnValues[((CallParam)stateInfo).returnCodeKey] = 0xFFFFFFFE;
+                    }
                 }
 
             }
@@ -307,7 +312,7 @@ namespace PAHelper
                 {
                     VMWareClient.VMWareHost host = new VMWareClient.VMWareHost(server);
                     host.AutomaticallyRefreshStaleConnection = true;
-                    host.IgnoreCertificateErrors = true;
+                    host.IgnoreCertificateErrors = false;
 
                     // try to connect
                     bool connected = false;
@@ -350,7 +355,7 @@ namespace PAHelper
                         // we'll add it to our pool at the end
                         host = new VMWareClient.VMWareHost(server);
                         host.AutomaticallyRefreshStaleConnection = true;
-                        host.IgnoreCertificateErrors = true;
+                        host.IgnoreCertificateErrors = false;
 
                         try
                         {
@@ -422,7 +427,7 @@ namespace PAHelper
 
                         lock (m_esxHostMap)
                         {
-                            m_esxHostMap.Add(connectionID, host);
+                            m_esxHostMap[connectionID] = host;
                         }
                     }
 
@@ -455,6 +460,8 @@ namespace PAHelper
         private static uint HandlePlayWaveRequest(Arguments cmdLine)
         {
             string fileName = "";
+            WaveStream mainOutputStream = null;
+            WaveChannel32 channel = null;
             try
             {
                 fileName = cmdLine["FILE"];
@@ -477,7 +484,7 @@ namespace PAHelper
                     ((WaveOut)waveOutDevice).DesiredLatency = 300; // 300ms of buffer
                 }
 
-                WaveStream mainOutputStream = new WaveFileReader(fileName);
+                mainOutputStream = new WaveFileReader(fileName);
                 if (mainOutputStream.WaveFormat.Encoding != WaveFormatEncoding.Pcm)
                 {
                     mainOutputStream = WaveFormatConversionStream.CreatePcmStream(mainOutputStream);
@@ -490,7 +497,7 @@ namespace PAHelper
                     mainOutputStream = new WaveFormatConversionStream(format, mainOutputStream);
                 }
 
-                var channel = new WaveChannel32(mainOutputStream);
+                channel = new WaveChannel32(mainOutputStream);
 
                 waveOutDevice.Init(channel);
                 Request.RecordErrMsg("Helper.HandlePlayWaveRequest", fileName);
@@ -521,6 +528,10 @@ namespace PAHelper
             catch (Exception e)
             {
                     Request.RecordErrMsg("Helper.HandlePlayWaveRequest", string.Format("Exception: {0}, Stack={1}, filename={2}", e.Message, e.StackTrace, fileName));
+                if (null != channel)
+                    channel.Dispose();
+                else if (null != mainOutputStream)
+                    mainOutputStream.Dispose();
                 return 0x80000008; // device in use (as a plug-in failure) so that the system ignores us
             }
         }
