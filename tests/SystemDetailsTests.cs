@@ -80,9 +80,9 @@ namespace Tests
         }
 
         [Fact]
-        public void AMissingHostPostsNothing()
+        public void AMissingHostIsLoggedAndTheDetailsGoToTheDefaultHost()
         {
-            Assert.Null(Run("-COMPUTER=TESTPC"));
+            Assert.Equal("7", (string)Run("-COMPUTER=TESTPC")["properties"]["compID"]);
             Assert.Contains("Missing host", File.ReadAllText(m_log));
         }
     }

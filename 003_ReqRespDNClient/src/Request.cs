@@ -265,17 +265,18 @@ namespace ReqRespDNClient
 
                     if (0 != postData.Length)
                     {
-                        Stream theUploadStream = req.GetRequestStream();
-                        theUploadStream.Write(postData, 0, postData.Length);
-                        theUploadStream.Close();
+                        using (Stream theUploadStream = req.GetRequestStream())
+                            theUploadStream.Write(postData, 0, postData.Length);
                     }
 
-                    WebResponse theResponse = req.GetResponse();
-                    Stream receiveStream = theResponse.GetResponseStream();
-                    StreamReader readStream = new StreamReader(receiveStream, new UTF8Encoding());
+                    string localReturn;
+                    using (WebResponse theResponse = req.GetResponse())
+                    {
+                        Stream receiveStream = theResponse.GetResponseStream();
+                        StreamReader readStream = new StreamReader(receiveStream, new UTF8Encoding());
 
-                    string localReturn = readStream.ReadToEnd();	// get whole data, and parse it
-                    theResponse.Close();
+                        localReturn = readStream.ReadToEnd();	// get whole data, and parse it
+                    }
 
                     // Copies cookies the server set, such as session cookies, back into the shared
                     // container so later requests send them.
@@ -418,7 +419,7 @@ namespace ReqRespDNClient
         public static string sLogFilePath = null;
 
         // static section for path -- all apps should share this section and the one below:
-        public static string sHostServer = "127.0.0.1";
+        public static string sHostServer = "http://127.0.0.1";
         /// <summary>
         /// 0 means unset, and SendRequest refuses to run until a port is assigned.
         /// </summary>
