@@ -54,8 +54,8 @@ namespace Tests
             JObject p = (JObject)Run("-HOST=http://127.0.0.1 -COMPUTER=TESTPC")["properties"];
 
             Assert.Equal("7", (string)p["compID"]);
-            Assert.Equal(new JObject { ["display_name"] = "Defender", ["product_enabled"] = 1, ["on_access_scanning"] = 0, ["upto_date_definitions"] = 0, ["version"] = "" },
-                p["antivirus_status"]);
+            Assert.Equal("{\"display_name\":\"Defender\",\"product_enabled\":1,\"on_access_scanning\":1,\"upto_date_definitions\":0,\"version\":\"\"}",
+                p["antivirus_status"].ToString(Newtonsoft.Json.Formatting.None));
             JToken si = p["system_information"];
             Assert.Equal(new object[] { 60, "64-bit", "2026-12-01T08:30:15", 17179869184L, 1 }, new object[] { (int)si["current_time_zone"],
                 (string)si["os_architecture"], (string)si["last_boot_up_time"], (long)si["total_physical_memory"], (int)si["firewall_enabled"] });

@@ -249,12 +249,12 @@ namespace PASystemDetails
             // Returns null when any step throws, for example when the named resource does not
             // exist and GetManifestResourceStream returns null. Callers check for null.
             Collection<PSObject> results = null;
+            StreamReader streamReader = null;
             try
             {
                 Logging(LOGGING_NORMAL, null, "PASystemDetails -> Starting LoadRunScript");
 
                 StringBuilder stringBuilder = new StringBuilder();
-                StreamReader streamReader;
 
                 // Every script gets a fresh runspace and pipeline, so no variables carry over
                 // between scripts.
@@ -275,19 +275,22 @@ namespace PASystemDetails
 
                 results = pipeline.Invoke();
 
-                // If Invoke throws, this line is skipped, leaving the runspace and the stream open
-                // until the process exits.
-                ClosePipeline();
-
-                streamReader.Close();
-                streamReader.Dispose();
-
                 Logging(LOGGING_NORMAL, null, "PASystemDetails -> Finished LoadRunScript");
             }
             catch (Exception ex)
             {
                 Logging(LOGGING_ERROR, ex, "PASystemDetails -> Exception in LoadRunScript");
 
+            }
+            finally
+            {
+                ClosePipeline();
+
+                if (streamReader != null)
+                {
+                    streamReader.Close();
+                    streamReader.Dispose();
+                }
             }
             return results;
         }
