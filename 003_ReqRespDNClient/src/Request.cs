@@ -44,9 +44,6 @@ namespace ReqRespDNClient
                 bFirstException = false;
                 try
                 {
-                    StringBuilder dbgString = new StringBuilder();
-                    dbgString.AppendFormat("Exception: Msg={0}, Source={1}, Stack={2}", 
-                        t.Exception.Message, t.Exception.Source, t.Exception.StackTrace);
                     ReqRespDNClient.Request.RecordErrMsg("ThreadExceptionHandler", t.Exception.ToString());
 
                 }
@@ -219,18 +216,10 @@ namespace ReqRespDNClient
                     req.CookieContainer = new CookieContainer();
                     lock (cookieContainer)
                     {
-                        CookieCollection cookies = cookieContainer.GetCookies(uri);
-
-                        foreach (Cookie ck in cookies)
-                        {
-                            string cookieVal = ck.Value;
-                            string cookieName = ck.Name;
-                        }
-
-                        req.CookieContainer.Add(cookies);
+                        req.CookieContainer.Add(cookieContainer.GetCookies(uri));
                     }
 
-                    req.UserAgent = string.Format("Mozilla/4.0 (compatible; MSIE+9.0; PA_ReqRespDN)");
+                    req.UserAgent = "Mozilla/4.0 (compatible; MSIE+9.0; PA_ReqRespDN)";
                     req.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                     req.KeepAlive = false;
                     // The timeout is in milliseconds, 30 seconds here.
@@ -282,15 +271,7 @@ namespace ReqRespDNClient
                     // container so later requests send them.
                     lock (cookieContainer)
                     {
-                        CookieCollection cookies = req.CookieContainer.GetCookies(uri);
-
-                        foreach (Cookie ck in cookies)
-                        {
-                            string cookieVal = ck.Value;
-                            string cookieName = ck.Name;
-                        }
-
-                        cookieContainer.Add(cookies);
+                        cookieContainer.Add(req.CookieContainer.GetCookies(uri));
                     }
 
                     // Reply format: "RC:<decimal code>\n<data>". For example, "RC:0\n<SID>..."
@@ -338,7 +319,7 @@ namespace ReqRespDNClient
                                     else
                                     {
                                         RecordErrMsg(string.Format("SendRequest[{0}:{1}]", caller, requestID), 
-                                            string.Format("Got E_LONG_RUNNING_TXN but missing ASYNCREQID"));
+                                            "Got E_LONG_RUNNING_TXN but missing ASYNCREQID");
 
                                         break;
                                     }
@@ -362,7 +343,7 @@ namespace ReqRespDNClient
                                 int sidPosEnd = returnedData.IndexOf("</SID>");
                                 if (-1 != sidPos && -1 != sidPosEnd)
                                 {
-                                    sidPos += 5; ;	// length of "<SID>"
+                                    sidPos += 5;	// length of "<SID>"
                                     appSessionID = returnedData.Substring(sidPos, sidPosEnd - sidPos);
                                 }
                             }

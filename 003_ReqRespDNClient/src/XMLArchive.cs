@@ -55,10 +55,6 @@ namespace ReqRespDNClient
             }
         }
 
-        ~XMLStartElement()
-        {
-        }
-
         /// <summary>
         /// Write mode has to close the tag here or the output is unbalanced. Read mode jumps past
         /// the element so the next read cannot match a same-named value inside it.
@@ -167,24 +163,11 @@ namespace ReqRespDNClient
         /// </summary>
         int Find(string searchString, int startOverride)
         {
-            int foundLocation = -1;
-
             int strtLocation = (int)m_parseLocation;
             if (-1 != startOverride)
                 strtLocation = startOverride;
 
-            while (true)
-            {
-                string substr = m_xml.ToString().Substring(strtLocation, Math.Min(100, m_xml.ToString().Length - strtLocation));
-
-                foundLocation = m_xml.ToString().IndexOf(searchString, strtLocation);
-                if (-1 != foundLocation)
-                    break;
-
-                break;
-            }
-
-            return foundLocation;
+            return m_xml.ToString().IndexOf(searchString, strtLocation);
         }
         /// <summary>Looks for a specific element in the archive and positions the parse location to the beginning of that element.</summary>
         public KeyValuePair<int, UInt32> SetParseLocationByElement(string elementName)
@@ -310,7 +293,6 @@ namespace ReqRespDNClient
 
             string buf = m_xml.ToString();
 
-            string qq = buf.Substring(foundLocation, 10);
             // This compares only the first valType.Length characters after t=". A stored type that
             // merely starts with valType also counts as a match.
             if (0 != string.Compare(buf, foundLocation + valStart.Length, valType, 0, valType.Length))
@@ -345,8 +327,6 @@ namespace ReqRespDNClient
 
             // skip past the '>'
             continueString++;
-
-            qq = buf.Substring(continueString, 10);
 
             if (0 == string.Compare(buf, continueString, CDATA_START, 0, CDATA_START_LEN))
             {
@@ -543,7 +523,7 @@ namespace ReqRespDNClient
             using (XMLStartElement se = new XMLStartElement(this, string.Format("Obj-{0}", name)))
             {
                 UInt32 count = 0;
-                ReadFromArchive(string.Format("{0}_count", name), ref count, (uint)0);
+                ReadFromArchive(string.Format("{0}_count", name), ref count, 0);
 
                 for (UInt32 i = 0; i < count; i++)
                 {
@@ -570,7 +550,7 @@ namespace ReqRespDNClient
             {
                 v = new List<Dictionary<string, string>>();
                 UInt32 count = 0;
-                arch.ReadFromArchive("count", ref count, (uint)0);
+                arch.ReadFromArchive("count", ref count, 0);
 
                 for (UInt32 i = 0; i < count; i++)
                 {
