@@ -56,8 +56,7 @@ namespace PAHelper
         static void Main(string[] args)
         {
             // don't run longer than 15 minutes
-            System.Timers.Timer opTimeout = null;
-            opTimeout = new System.Timers.Timer(15 * 60 * 1000);
+            System.Timers.Timer opTimeout = new System.Timers.Timer(15 * 60 * 1000);
             opTimeout.Elapsed += new System.Timers.ElapsedEventHandler(opTimeout_Elapsed);
             opTimeout.Start();
 
@@ -376,7 +375,7 @@ namespace PAHelper
                             }
                             catch (Exception e)
                             {
-                                xmlArchive.WriteToArchive("ERRID", (int)2);
+                                xmlArchive.WriteToArchive("ERRID", 2);
                                 xmlArchive.WriteToArchive("ERRINFO", e.Message);
                                 bOkToQuery = false;
                             }
@@ -394,12 +393,12 @@ namespace PAHelper
                             xmlArchive.WriteToArchive("PRODv", host.VMWareVersion);
 
                             xmlArchive.WriteToArchive("BOOTUTC", string.Format("{0:D4}-{1:D2}-{2:D2}T{3:D2}:{4:D2}:{5:D2}",
-                                           (host.BootTimeUTC.Value).Year,
-                                           (host.BootTimeUTC.Value).Month,
-                                           (host.BootTimeUTC.Value).Day,
-                                           (host.BootTimeUTC.Value).Hour,
-                                           (host.BootTimeUTC.Value).Minute,
-                                           (host.BootTimeUTC.Value).Second)); // iso 8601
+                                           host.BootTimeUTC.Value.Year,
+                                           host.BootTimeUTC.Value.Month,
+                                           host.BootTimeUTC.Value.Day,
+                                           host.BootTimeUTC.Value.Hour,
+                                           host.BootTimeUTC.Value.Minute,
+                                           host.BootTimeUTC.Value.Second)); // iso 8601
 
                             xmlArchive.WriteToArchive("CPUm", host.CpuModel);
                             xmlArchive.WriteToArchive("CPUc", (uint)host.NumberOfCpuPackages.Value);
@@ -436,7 +435,7 @@ namespace PAHelper
             catch (Exception e)
             {
                 Request.RecordErrMsg("HandleGetESXInfo", e.Message);
-                xmlArchive.WriteToArchive("ERRID", (int)3);
+                xmlArchive.WriteToArchive("ERRID", 3);
                 xmlArchive.WriteToArchive("ERRINFO", e.Message);
                 return 0x00000005; // hardcode this for now - ESXErrBadData
             }
@@ -445,8 +444,8 @@ namespace PAHelper
             {
                 Request req = new Request();
                 string outXML = null;
-                Request.rrCode rc = (Request.rrCode)0;
-                req.SendRequest((uint)34, string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", deviceID, xmlArchive.GetXML()), ref outXML, ref rc, true, "HandleGetESXInfo");
+                Request.rrCode rc = Request.rrCode.S_SUCCESS;
+                req.SendRequest(34, string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", deviceID, xmlArchive.GetXML()), ref outXML, ref rc, true, "HandleGetESXInfo");
                 return 0;
             }
             else
@@ -543,8 +542,8 @@ namespace PAHelper
             // get the device data
             Request request = new Request();
             string strData = "";
-            Request.rrCode rc = (Request.rrCode)0;
-            request.SendRequest((uint)35, string.Format("<DEXID>{0}</DEXID>", deviceID), ref strData, ref rc, true, "HandleChartRequest-GetData");
+            Request.rrCode rc = Request.rrCode.S_SUCCESS;
+            request.SendRequest(35, string.Format("<DEXID>{0}</DEXID>", deviceID), ref strData, ref rc, true, "HandleChartRequest-GetData");
 
             // make the chart
             ChartsDN.CreateChartsClass gc = new ChartsDN.CreateChartsClass();

@@ -81,7 +81,7 @@ namespace PAWMI
 
             Request post = new Request();
             string outXML = null;
-            Request.rrCode postRC = (Request.rrCode)0;
+            Request.rrCode postRC = Request.rrCode.S_SUCCESS;
             post.SendRequest(RID_PUT_WMI_RESULT, string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", deviceID, result.GetXML()), ref outXML, ref postRC, true, "GetWMI-PutResult");
         }
     }
