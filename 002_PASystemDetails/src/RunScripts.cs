@@ -83,7 +83,6 @@ namespace PASystemDetails
             }
             catch (Exception ex)
             {
-                ex.ToString();
                 Logging(LOGGING_ERROR, ex, "Exception StartScripts Error Code: " + EXIT_CODE_ERROR);
                 System.Environment.Exit(EXIT_CODE_ERROR);
             }
@@ -263,13 +262,11 @@ namespace PASystemDetails
                 streamReader = new StreamReader(Assembly.GetExecutingAssembly().
                     GetManifestResourceStream(fileName));
 
-                string tempLine = "";
                 // The scripts read the target machine name through the $computername variable. It
                 // must be set before Invoke.
                 runspace.SessionStateProxy.SetVariable("computername", requestedComp);
 
-                tempLine = streamReader.ReadToEnd();
-                pipeline.Commands.AddScript(tempLine);
+                pipeline.Commands.AddScript(streamReader.ReadToEnd());
 
                 Logging(LOGGING_NORMAL, null, "PASystemDetails -> Pipeline Commands read in");
 
@@ -439,10 +436,9 @@ namespace PASystemDetails
                                     avs = new AnitVirusStatus();
                                 }
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                                 isNotErrorString = true;
-                                ex.ToString();
                             }
 
                             if (!isNotErrorString)
@@ -462,9 +458,8 @@ namespace PASystemDetails
                                     // so the record's remaining elements are not read as pairs.
                                     i = ((Object[])item.BaseObject).Length; //Error was thrown let's end this loop
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
-                                    ex.ToString();
                                 }
                             }
 
@@ -706,10 +701,9 @@ namespace PASystemDetails
                             {
                                 pName = ConvertPSNameToClassName(((Object[])((Object[])item.BaseObject)[i])[0].ToString());
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                                 isNotErrorString = true;
-                                ex.ToString();
                             }
 
                             if (!isNotErrorString)
@@ -727,9 +721,8 @@ namespace PASystemDetails
                                     // ends the loop for a two-element record.
                                     i++; //Error was thrown let's end this loop
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
-                                    ex.ToString();
                                 }
                             }
 
@@ -826,10 +819,9 @@ namespace PASystemDetails
 
                                 }
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                                 errorFound = true;
-                                ex.ToString();
                             }
 
                             if (!errorFound)
@@ -844,9 +836,8 @@ namespace PASystemDetails
                                     pValue = CleanUpString(((Object[])item.BaseObject)[1].ToString());
                                     i++; //Error was thrown let's end this loop
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
-                                    ex.ToString();
                                 }
                             }
 
@@ -953,11 +944,10 @@ namespace PASystemDetails
                                     di = new DriveInfomation();
                                 }
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
 
                                 isNotErrorString = true;
-                                ex.ToString();
                             }
 
                             if (!isNotErrorString)
@@ -972,9 +962,8 @@ namespace PASystemDetails
                                     pValue = CleanUpString(((Object[])item.BaseObject)[1].ToString());
                                     i++; //Error was thrown let's end this loop                                   
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
-                                    ex.ToString();
                                 }
                             }
 
@@ -1086,43 +1075,37 @@ namespace PASystemDetails
                 if (wu != null)
                 {
                     returnJSONString += windowsUpdateStr;
-                    string tempJSONStr1 = ConverterObjectToJson(wu);
-                    returnJSONString += tempJSONStr1;
+                    returnJSONString += ConverterObjectToJson(wu);
                 }
 
                 if (avs != null)
                 {
                     returnJSONString += antiVirusString;
-                    string tempJSONStr2 = ConverterObjectToJson(avs);
-                    returnJSONString += tempJSONStr2;
+                    returnJSONString += ConverterObjectToJson(avs);
                 }
 
                 if (si != null)
                 {
                     returnJSONString += systemInfoString;
-                    string tempJSONStr3 = ConverterObjectToJson(si);
-                    returnJSONString += tempJSONStr3;
+                    returnJSONString += ConverterObjectToJson(si);
                 }
 
                 if (cpuList != null)
                 {
                     returnJSONString += cpuInfoString;
-                    string tempJSONStr4 = ConverterObjectToJson(cpuList);
-                    returnJSONString += tempJSONStr4;
+                    returnJSONString += ConverterObjectToJson(cpuList);
                 }
 
                 if (diskInformation != null)
                 {
                     returnJSONString += driveInfoString;
-                    string tempJSONStr5 = ConverterObjectToJson(diskInformation);
-                    returnJSONString += tempJSONStr5;
+                    returnJSONString += ConverterObjectToJson(diskInformation);
                 }
 
                 if (tasksList != null)
                 {
                     returnJSONString += schTaskInfoString;
-                    string tempJSONStr6 = ConverterObjectToJson(tasksList);
-                    returnJSONString += tempJSONStr6;
+                    returnJSONString += ConverterObjectToJson(tasksList);
                 }
 
                 // Only ERROR-level lines appear here, and CleanUpString has already escaped their
@@ -1265,9 +1248,8 @@ namespace PASystemDetails
 
                 // The timestamp uses month-day-year order with milliseconds, for example
                 // "03-07-2024, 14:05:09.123".
-                DateTime dtime = System.DateTime.Now; string dTimeStr; dTimeStr = String.Format("{0:MM'-'dd'-'yyyy',' HH:mm:ss.fff}", dtime);
+                string dTimeStr = String.Format("{0:MM'-'dd'-'yyyy',' HH:mm:ss.fff}", DateTime.Now);
                 StringBuilder text = new StringBuilder();
-                text.Equals("");
 
                 String tempMessage = CleanUpString(message);
 
@@ -1303,9 +1285,8 @@ namespace PASystemDetails
 
                 RecordLogLine(level, errorString);
             }
-            catch (Exception logEx)
+            catch (Exception)
             {
-                logEx.ToString();
             }
         }
 
