@@ -39,7 +39,7 @@ namespace Tests
         private JObject Run(string args)
         {
             using (RunningProcess p = new RunningProcess("dotnet", string.Format("\"{0}\" -PORT={1} -CID=7 -LOG=\"{2}\" {3}",
-                Paths.Output("002_PASystemDetails/src", "net10.0", "PASystemDetails.dll"), m_server.Port, m_log, args),
+                Paths.Output("PASystemDetails/src", "net10.0", "PASystemDetails.dll"), m_server.Port, m_log, args),
                 new Dictionary<string, string> { { "PSModulePath", Path.Combine(Paths.Root, "stubs", "Wmi") }, { "WMI_STANDIN", m_standIn } }))
             {
                 Assert.True(p.Process.WaitForExit(120000), p.Output);
